@@ -311,10 +311,17 @@ namespace SharpForms {
       TopMost = true;
     }
     private void LaunchForm_Shown(object sender, EventArgs e) {
+      lock (managerLock) {
+        if (preventShow) {
+          autoClose();
+        }else if (moveTo.HasValue) {
+          Location = moveTo.Value;
+        }
+      }
     }
     /// <summary>
     /// This can run on another thread. Once the handle exists, the close is marshalled to the
-    /// form's UI thread. Before that, a flag is set and nothing else happens.
+    /// form's UI thread. Before that, a flag is set, and the form closes itself when it is shown.
     /// </summary>
     internal void ManagerClose() {
       MethodInvoker invokeClose = null;
@@ -331,7 +338,7 @@ namespace SharpForms {
     }
     /// <summary>
     /// Like ManagerClose, the move is marshalled once the handle exists; otherwise the target point
-    /// is only stored.
+    /// is stored and becomes the form's Location when it is shown.
     /// </summary>
     internal void ManagerMove(Point point) {
       MethodInvoker invokeMove = null;
