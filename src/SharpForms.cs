@@ -267,6 +267,10 @@ namespace SharpForms {
         String final_dir = "";
 
       InitializeComponent();
+      MouseMove += LaunchForm_MouseMove;
+      foreach (Control c in this.FindAll()) {
+        c.MouseMove += LaunchForm_MouseMove;
+      }
       defaultButton = cmdDeny;
       defaultButton.Select();
       
@@ -317,6 +321,17 @@ namespace SharpForms {
         }else if (moveTo.HasValue) {
           Location = moveTo.Value;
         }
+      }
+    }
+    /// <summary>
+    /// The first move after the form was placed or moved is the form arriving under a still cursor;
+    /// any later move over the form or its controls is the user's.
+    /// </summary>
+    private void LaunchForm_MouseMove(object sender, MouseEventArgs e) {
+      if (ignoreFirstMouseMove) {
+        ignoreFirstMouseMove = false;
+      }else {
+        isUserInput = true;
       }
     }
     /// <summary>
