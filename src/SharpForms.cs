@@ -374,11 +374,12 @@ namespace SharpForms {
       }
     }
     /// <summary>
-    /// DialogResult is set to Ignore after Close so that callers map the result to AutoClosed.
+    /// DialogResult is set to Ignore before Close, so that FormClosed handlers see it too (Mono
+    /// raises FormClosed inside Close) and callers map the result to AutoClosed.
     /// </summary>
     private void autoClose() {
-      Close();
       DialogResult = DialogResult.Ignore;
+      Close();
     }
     /// <summary>
     /// The countdown drops by 1 each 1000 ms tick and closes the form at zero or below.
