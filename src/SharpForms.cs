@@ -281,6 +281,7 @@ namespace SharpForms {
         timer1.Enabled = true;
         timer1_Tick(null, null); // tick once to update seconds before timer
       }
+      Text = szAlertTitle;
       grpProgramDetail.Text = szProgramDetail;
       lblApplicationTitle.Text = szApplication;
       lblCompanyTitle.Text = szSignature;
