@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SharpForms;
@@ -48,6 +50,28 @@ namespace SharpForms.Tests {
       return thread;
     }
 
+    public static bool WaitFor(Func<bool> condition, double seconds = 10) {
+      Stopwatch watch = Stopwatch.StartNew();
+      while (watch.Elapsed.TotalSeconds < seconds) {
+        try {
+          if (condition()) {
+            return true;
+          }
+        } catch (InvalidOperationException) { // OpenForms changed under the enumeration
+        }
+        Thread.Sleep(50);
+      }
+      return false;
+    }
+
+    // Raises a protected event method of a control, such as OnClick or ProcessDialogKey, on the
+    // control's own thread. Mono disables every alert but the newest, so an older one is clicked
+    // this way rather than through PerformClick.
+    public static object Raise(Control control, Type owner, string method, params object[] args) {
+      MethodInfo info = owner.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
+      return control.Invoke(new Func<object>(() => info.Invoke(control, args)));
+    }
+
     public static int Show(out LaunchFormOutput output, string programName, string signature,
                            int autoCloseSeconds = 0, Action<LaunchForm> drive = null) {
       int ret = -99;
@@ -56,6 +80,40 @@ namespace SharpForms.Tests {
       Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "the alert did not close");
       output = result;
       return ret;
+    }
+  }
+
+  // One alert that a host thread keeps open, reached from the test's thread.
+  sealed class Alert {
+    public int Ret = -99;
+    public LaunchFormOutput Output;
+    public LaunchForm Form;
+    private Thread thread;
+
+    public static Alert Open(string programName, int autoCloseSeconds = 0, bool stack = true) {
+      var alert = new Alert();
+      alert.thread = Host.Start((r, o) => { alert.Ret = r; alert.Output = o; }, programName, "Acme Corp",
+                                autoCloseSeconds, null, stack);
+      Assert.True(Host.WaitFor(() => (alert.Form = Host.Find(programName)) != null && alert.Form.Visible),
+                  programName + " was not shown");
+      return alert;
+    }
+
+    public void Click(string button) {
+      Host.Raise(Host.Get<Button>(Form, button), typeof(Control), "OnClick", EventArgs.Empty);
+    }
+
+    public void Join() {
+      Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "the alert did not close");
+    }
+
+    // Closes whatever a test left open, newest first, so that the next test starts with no alert.
+    // Mono ignores Close() on a disabled form, so the result is set instead, as a button's would be.
+    public static void CloseAll(params Alert[] alerts) {
+      foreach (Alert alert in alerts.Reverse().Where(a => a != null && a.thread.IsAlive)) {
+        alert.Form.BeginInvoke(new Action(() => alert.Form.DialogResult = DialogResult.Cancel));
+        alert.thread.Join(TimeSpan.FromSeconds(5));
+      }
     }
   }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Reflection;
 using System.Windows.Forms;
 using SharpForms;
 using Telerik.WinControls.UI;
@@ -35,6 +34,17 @@ namespace SharpForms.Tests {
       Assert.False(output.IsApplyAlways);
     }
 
+    [Fact]
+    public void TheCaptionIsTheAlertTitle() {
+      string caption = null;
+      LaunchFormOutput output;
+      Host.Show(out output, "/opt/acme/bin/tool.exe", "Acme Corp", drive: form => {
+        caption = form.Text;
+        Host.Get<RadButton>(form, "cmdDeny").PerformClick();
+      });
+      Assert.Equal(Host.Title, caption);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -42,8 +52,7 @@ namespace SharpForms.Tests {
       LaunchFormOutput output;
       int ret = Host.Show(out output, "/opt/acme/bin/tool.exe", "Acme Corp", drive: form => {
         if (escape) {
-          typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance)
-            .Invoke(form, new object[] { Keys.Escape });
+          Host.Raise(form, typeof(Form), "ProcessDialogKey", Keys.Escape);
         } else {
           Host.Get<RadButton>(form, "cmdDeny").PerformClick();
         }
@@ -53,13 +62,17 @@ namespace SharpForms.Tests {
       Assert.Equal("Block", output.ClickedButtonText);
     }
 
+    // FormManager reads the result in its FormClosed handler, so it must be set by then.
     [Fact]
     public void AnUnansweredAlertClosesItself() {
+      DialogResult atClose = DialogResult.None;
       LaunchFormOutput output;
       Stopwatch watch = Stopwatch.StartNew();
-      int ret = Host.Show(out output, "/opt/acme/bin/tool.exe", "Acme Corp", autoCloseSeconds: 2);
+      int ret = Host.Show(out output, "/opt/acme/bin/tool.exe", "Acme Corp", autoCloseSeconds: 2,
+                          drive: form => form.FormClosed += (s, e) => atClose = form.DialogResult);
       Assert.Equal(1, ret);
       Assert.Equal(LaunchFormResult.AutoClosed, output.DialogResult);
+      Assert.Equal(DialogResult.Ignore, atClose);
       Assert.Null(output.ClickedButtonText);
       Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 8);
     }
