@@ -29,8 +29,9 @@ namespace SharpForms.Tests {
         one.Click("cmdAllow");
         one.Join();
         Assert.Equal(LaunchFormResult.Allow, one.Output.DialogResult);
-        Assert.True(Host.WaitFor(() => two.Form.Location == Slot(two, 1, 1) && three.Form.Location == Slot(three, 1, 2)),
-                    "the survivors did not move down");
+        Host.WaitFor(() => two.Form.Location == Slot(two, 1, 1) && three.Form.Location == Slot(three, 1, 2));
+        Assert.Equal(Slot(two, 1, 1), two.Form.Location);
+        Assert.Equal(Slot(three, 1, 2), three.Form.Location);
       } finally {
         Alert.CloseAll(one, two, three);
       }

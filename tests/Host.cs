@@ -69,7 +69,18 @@ namespace SharpForms.Tests {
     // this way rather than through PerformClick.
     public static object Raise(Control control, Type owner, string method, params object[] args) {
       MethodInfo info = owner.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance);
-      return control.Invoke(new Func<object>(() => info.Invoke(control, args)));
+      return Run(control, () => info.Invoke(control, args));
+    }
+
+    // Runs an action on the control's thread, with a bound: under Mono a thread was seen to stop
+    // taking its messages.
+    public static object Run(Control control, Func<object> action) {
+      if (!control.InvokeRequired) {
+        return action();
+      }
+      IAsyncResult result = control.BeginInvoke(action);
+      Assert.True(result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)), "the alert's thread did not answer");
+      return control.EndInvoke(result);
     }
 
     public static int Show(out LaunchFormOutput output, string programName, string signature,
@@ -96,6 +107,14 @@ namespace SharpForms.Tests {
                                 autoCloseSeconds, null, stack);
       Assert.True(Host.WaitFor(() => (alert.Form = Host.Find(programName)) != null && alert.Form.Visible),
                   programName + " was not shown");
+      // libgdiplus crashed when two threads drew text at once, so the next alert waits until this
+      // one has drawn itself.
+      Host.Run(alert.Form, () => {
+        foreach (Control c in alert.Form.FindAll().Prepend(alert.Form)) {
+          c.Update();
+        }
+        return null;
+      });
       return alert;
     }
 
