@@ -239,6 +239,12 @@ namespace SharpForms {
             this.ResumeLayout(false);
 
         }
+    protected override void Dispose(bool disposing) {
+      if (disposing && components != null) {
+        components.Dispose();
+      }
+      base.Dispose(disposing);
+    }
     public String ClickedButtonText { get; private set; }
     public bool IsApplySignature { get; private set; }
     public bool IsApplyAlways { get; private set; }
@@ -703,6 +709,7 @@ namespace SharpForms {
         output.ClickedButtonText = form.ClickedButtonText;
         output.IsApplySignature = form.IsApplySignature;
         output.IsApplyAlways = form.IsApplyAlways;
+        form.Dispose();
         retVal = 1;
       } catch (Exception e) {
         output.ExceptionMessage = e.Message;

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows.Forms;
 using SharpForms;
 using Telerik.WinControls.UI;
@@ -62,19 +63,24 @@ namespace SharpForms.Tests {
       Assert.Equal("Block", output.ClickedButtonText);
     }
 
-    // FormManager reads the result in its FormClosed handler, so it must be set by then.
+    // FormManager reads the result in its FormClosed handler, so it must be set by then. Once
+    // closed, the alert is disposed, and its auto-close timer stops with it.
     [Fact]
     public void AnUnansweredAlertClosesItself() {
       DialogResult atClose = DialogResult.None;
+      LaunchForm shown = null;
       LaunchFormOutput output;
       Stopwatch watch = Stopwatch.StartNew();
       int ret = Host.Show(out output, "/opt/acme/bin/tool.exe", "Acme Corp", autoCloseSeconds: 2,
-                          drive: form => form.FormClosed += (s, e) => atClose = form.DialogResult);
+                          drive: form => form.FormClosed += (s, e) => { shown = form; atClose = form.DialogResult; });
       Assert.Equal(1, ret);
       Assert.Equal(LaunchFormResult.AutoClosed, output.DialogResult);
       Assert.Equal(DialogResult.Ignore, atClose);
       Assert.Null(output.ClickedButtonText);
       Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 8);
+      Assert.True(shown.IsDisposed);
+      var timer = (Timer)typeof(LaunchForm).GetField("timer1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shown);
+      Assert.False(timer.Enabled);
     }
 
     [Fact]
