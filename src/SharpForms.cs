@@ -346,13 +346,9 @@ namespace SharpForms {
     /// form's UI thread. Before that, a flag is set, and the form closes itself when it is shown.
     /// </summary>
     internal void ManagerClose() {
-      MethodInvoker invokeClose = null;
       lock (managerLock) {
         if (IsHandleCreated) {
-          if (invokeClose == null) {
-            invokeClose = new MethodInvoker(() => { autoClose(); });
-          }
-          BeginInvoke(invokeClose);
+          BeginInvoke(new MethodInvoker(() => { autoClose(); }));
         }else { // preempted
           preventShow = true;
         }
@@ -363,18 +359,14 @@ namespace SharpForms {
     /// is stored and becomes the form's Location when it is shown.
     /// </summary>
     internal void ManagerMove(Point point) {
-      MethodInvoker invokeMove = null;
       lock (managerLock) {
         if (IsHandleCreated) {
-          if (invokeMove == null) {
-            invokeMove = new MethodInvoker(() => {
-              Location = point;
-              // The move places the form under a still cursor, so the next mouse-move is flagged
-              // to be ignored.
-              ignoreFirstMouseMove = true;
-            });
-          }
-          BeginInvoke(invokeMove);
+          BeginInvoke(new MethodInvoker(() => {
+            Location = point;
+            // The move places the form under a still cursor, so the next mouse-move is flagged
+            // to be ignored.
+            ignoreFirstMouseMove = true;
+          }));
         }else { // preempted
           moveTo = point;
         }
