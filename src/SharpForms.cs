@@ -270,7 +270,6 @@ namespace SharpForms {
                       String szAllowButton,
                       String szBlockButton) {
         String dir = "";
-        String final_dir = "";
 
       InitializeComponent();
       MouseMove += LaunchForm_MouseMove;
@@ -296,8 +295,7 @@ namespace SharpForms {
       dir = Path.GetDirectoryName(programName);
       // The label width from the designer layout is used to shorten the folder in the middle with
       // an ellipsis, so both the start and the end of the path stay visible.
-      final_dir = strCenterEllipsis(dir, lblLocation.Width, lblLocation.Font);
-      lblLocation.Text = final_dir;
+      lblLocation.Text = strCenterEllipsis(dir, lblLocation.Width, lblLocation.Font);
       lblCompany.Text = digitalSignature;
       lblDescription.Text = szNotifyMessage;
       grpApplyTo.Text = szApplyTo;
