@@ -561,12 +561,12 @@ namespace SharpForms {
     public void CloseAll() {
       // The list is swapped for a fresh one under the lock and then closed outside it, so closing
       // forms cannot take formsLock while ManagerClose waits on a form's lock.
-      List<LaunchForm> inThread = null;
+      List<LaunchForm> toClose = null;
       lock (formsLock) {
-        inThread = forms;
+        toClose = forms;
         forms = new List<LaunchForm>();
       }
-      foreach (LaunchForm f in inThread) {
+      foreach (LaunchForm f in toClose) {
         f.FormClosed -= form_FormClosed;
         f.ManagerClose();
       }
